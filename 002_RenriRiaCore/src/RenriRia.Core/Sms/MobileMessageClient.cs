@@ -13,7 +13,19 @@ public sealed class MobileMessageClient : IMobileMessageClient
     public const string ReceivedEndpoint = "https://api.mobilemessage.com.au/v1/inbound";
 
     private readonly HttpClient _http;
-    public MobileMessageClient(HttpClient http) { _http = http; }
+    private readonly string _endpoint, _unsubscribesEndpoint, _receivedEndpoint;
+
+    public MobileMessageClient(HttpClient http, string? baseUrl = null)
+    {
+        _http = http;
+        // A base address (e.g. a local stand-in) replaces the host only; the paths stay the real ones.
+        _endpoint = Rebase(Endpoint, baseUrl);
+        _unsubscribesEndpoint = Rebase(UnsubscribesEndpoint, baseUrl);
+        _receivedEndpoint = Rebase(ReceivedEndpoint, baseUrl);
+    }
+
+    private static string Rebase(string url, string? baseUrl)
+        => string.IsNullOrWhiteSpace(baseUrl) ? url : baseUrl.TrimEnd('/') + new Uri(url).AbsolutePath;
 
     private static AuthenticationHeaderValue Basic(string username, string password) =>
         new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{username}:{password}")));
@@ -40,7 +52,7 @@ public sealed class MobileMessageClient : IMobileMessageClient
         };
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Post, Endpoint);
+            using var req = new HttpRequestMessage(HttpMethod.Post, _endpoint);
             req.Headers.Authorization = Basic(username, password);
             req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             req.Content = new StringContent(payload.ToJsonString(), Encoding.UTF8, "application/json");
@@ -83,7 +95,7 @@ public sealed class MobileMessageClient : IMobileMessageClient
     {
         if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
             return new UnsubscribeListResult { Error = "Missing Mobile Message username/password." };
-        var url = $"{UnsubscribesEndpoint}?limit={limit}&offset={offset}";
+        var url = $"{_unsubscribesEndpoint}?limit={limit}&offset={offset}";
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
@@ -122,7 +134,7 @@ public sealed class MobileMessageClient : IMobileMessageClient
     {
         if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
             return new ReceivedListResult { Error = "Missing Mobile Message username/password." };
-        var url = $"{ReceivedEndpoint}?limit={limit}&offset={offset}";
+        var url = $"{_receivedEndpoint}?limit={limit}&offset={offset}";
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, url);
@@ -187,7 +199,7 @@ public sealed class MobileMessageClient : IMobileMessageClient
         var payload = new JsonObject { ["number"] = number };
         try
         {
-            using var req = new HttpRequestMessage(method, UnsubscribesEndpoint);
+            using var req = new HttpRequestMessage(method, _unsubscribesEndpoint);
             req.Headers.Authorization = Basic(username, password);
             req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             req.Content = new StringContent(payload.ToJsonString(), Encoding.UTF8, "application/json");
