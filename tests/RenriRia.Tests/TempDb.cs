@@ -12,7 +12,12 @@ public sealed class TempDb : IDisposable
     public string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "renriria-tests", Guid.NewGuid().ToString("N") + ".db");
     public AppServices Services { get; }
 
-    public TempDb() => Services = new AppServices(Path);
+    /// <param name="stubs">Start the stand-in server first, so the services reach it.</param>
+    public TempDb(bool stubs = false)
+    {
+        if (stubs) _ = Stubs.Url;
+        Services = new AppServices(Path);
+    }
 
     public void Dispose()
     {

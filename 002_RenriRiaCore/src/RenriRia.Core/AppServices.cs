@@ -2,6 +2,7 @@ using RenriRia.Core.Data;
 using RenriRia.Core.Export;
 using RenriRia.Core.Licensing;
 using RenriRia.Core.Sms;
+using RenriRia.Core.Xero;
 
 namespace RenriRia.Core;
 
@@ -26,6 +27,8 @@ public sealed class AppServices
     public InboxService Inbox { get; }
     public LicenseService License { get; }
     public DataExporter Exporter { get; }
+    public XeroClient Xero { get; }
+    public XeroRecipientFinder RecipientFinder { get; }
 
     public AppServices(string dbPath)
     {
@@ -50,6 +53,11 @@ public sealed class AppServices
         // No public key is known, so the verifier has none.
         License = new LicenseService(Settings, new LicenseApiClient(http, new EcdsaLicenseVerifier(null), servicesUrl));
         Exporter = new DataExporter(Database);
+        Xero = new XeroClient(Settings, http, servicesUrl)
+        {
+            OpenBrowser = url => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }),
+        };
+        RecipientFinder = new XeroRecipientFinder(Xero);
     }
 
     /// <summary>%LOCALAPPDATA%\RenriRia\renriria.db</summary>
