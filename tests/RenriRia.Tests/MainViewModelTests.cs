@@ -136,6 +136,7 @@ public sealed class MainViewModelTests : IDisposable
         GoLive();
         await ConnectXeroAndPreviewAsync();
         _vm.CampaignMessage = "Hi {first_name}, your WOF is due. {entity}";
+        _vm.Criteria = "edited after the preview";
         await _vm.RunCampaignAsync();
 
         var campaign = Assert.Single(_s.Campaigns.Recent());
