@@ -134,7 +134,8 @@ public sealed class XeroClient : IXeroApi
 
     public async Task<XeroResponse> GetAsync(string endpoint, IReadOnlyDictionary<string, string>? query, CancellationToken ct = default)
     {
-        if (!IsConnected || (_settings.Get("xero_tenant_id", "") ?? "").Length == 0)
+        var tenantId = _settings.Get("xero_tenant_id", "") ?? "";
+        if (!IsConnected || tenantId.Length == 0)
             return new XeroResponse { Error = "Not connected to Xero. Connect in Settings ▸ Xero." };
 
         var expires = DateTime.TryParse(_settings.Get("xero_token_expires_utc", ""), null,
@@ -152,7 +153,7 @@ public sealed class XeroClient : IXeroApi
         }
 
         var url = _apiUrl + endpoint + (query is null ? "" : "?" + Query(query));
-        return await SendAsync(url, _settings.Get("xero_tenant_id", ""), ct).ConfigureAwait(false);
+        return await SendAsync(url, tenantId, ct).ConfigureAwait(false);
     }
 
     /// <summary>Posts to the token endpoint and saves the tokens; returns an error message or null.</summary>
