@@ -91,6 +91,12 @@ public sealed class XeroRecipientFinder
 
                 // A short page means whole range scanned
                 if (invoices.Count < PageSize) break;
+                if (page == MaxPages)
+                {
+                    result.Error = $"That date range has {MaxPages * PageSize} or more invoices, more than one search can scan. "
+                                 + "Please narrow the date range and try again.";
+                    return result;
+                }
             }
 
             if (fallback.Count > MaxDetail)
