@@ -38,7 +38,7 @@ public sealed class InboundRepository
         cmd.Parameters.AddWithValue("$n", fromNumber);
         cmd.Parameters.AddWithValue("$b", body);
         cmd.Parameters.AddWithValue("$p", (object?)providerMessageId ?? DBNull.Value);
-        cmd.Parameters.AddWithValue("$ts", receivedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+        cmd.Parameters.AddWithValue("$ts", SmsLogRepository.Timestamp(receivedAt));
         cmd.Parameters.AddWithValue("$now", SmsLogRepository.LocalTimestamp());
         return cmd.ExecuteNonQuery() > 0;
     }

@@ -16,7 +16,10 @@ public sealed class SmsLogRepository
     public SmsLogRepository(Database db) => _db = db;
 
     /// <summary>Local time as the tables store it.</summary>
-    public static string LocalTimestamp() => DateTime.Now.ToString(TimestampFormat, CultureInfo.InvariantCulture);
+    public static string LocalTimestamp() => Timestamp(DateTime.Now);
+
+    /// <summary>A time as the tables store it.</summary>
+    public static string Timestamp(DateTime at) => at.ToString(TimestampFormat, CultureInfo.InvariantCulture);
 
     /// <summary>Reads a stored timestamp; a blank or malformed one gives <see cref="DateTime.MinValue"/>.</summary>
     public static DateTime ParseTimestamp(string? s)
