@@ -31,7 +31,7 @@ public partial class MainWindow : Window
 
     private void BtnOpenConversation_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is FrameworkElement { DataContext: Core.Models.ConversationSummary row } && row is not null)
+        if (sender is FrameworkElement { DataContext: Core.Models.ConversationSummary row })
         {
             Vm.OpenConversation(row.Number);
             var window = new ConversationWindow { DataContext = DataContext, Owner = this };
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
 
     private async void BtnRefreshHistory_Click(object sender, RoutedEventArgs e) => await Vm.RefreshHistoryAsync();
 
-    private async void StatusFilter_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private async void StatusFilter_Changed(object sender, SelectionChangedEventArgs e)
     {
         if (DataContext is MainViewModel) await Vm.RefreshHistoryAsync();
     }
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
 
     private async void BtnRemoveOptOut_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is FrameworkElement { DataContext: Core.Models.OptOut row } && row is not null)
+        if (sender is FrameworkElement { DataContext: Core.Models.OptOut row })
         {
             if (!Confirm($"Remove {row.Number} from the opt-out list? They may receive messages again.")) return;
             await Vm.RemoveOptOutAsync(row);

@@ -95,7 +95,7 @@ GROUP BY campaign_id, status";
     private static Campaign Map(SqliteDataReader r) => new()
     {
         Id = r.GetInt64(r.GetOrdinal("id")),
-        CreatedBy = r.IsDBNull(r.GetOrdinal("created_by")) ? (long?)null : r.GetInt64(r.GetOrdinal("created_by")),
+        CreatedBy = r.IsDBNull(r.GetOrdinal("created_by")) ? null : r.GetInt64(r.GetOrdinal("created_by")),
         ItemCode = r.GetString(r.GetOrdinal("item_code")),
         DateFrom = r.GetString(r.GetOrdinal("date_from")),
         DateTo = r.GetString(r.GetOrdinal("date_to")),
